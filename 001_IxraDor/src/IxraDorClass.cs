@@ -338,7 +338,7 @@ namespace IxraDor
             return new MeasurementResult(MeasurementValueState.MVAL_NotDeviceMeasurement);
           }
         }
-        else if ((LastDeviceType != S3DEV_DEVTYPE.NONE) && (!isLastDevice1ST()))   // usb-memory only for NONE device and USB-1ST (MES)
+        else if ((LastDeviceType != S3DEV_DEVTYPE.S3DEV_NONE) && (!isLastDevice1ST()))   // usb-memory only for NONE device and USB-1ST (MES)
         {
           {
             sErr = sFun + " Err - writing to the USB-stick is not allowed for connected meter";

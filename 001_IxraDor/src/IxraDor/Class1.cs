@@ -173,12 +173,12 @@ namespace IxraDor
                     {
                         continue;
                     }
-                    if (fieldNr > MAX_PM_FLD && fieldNr != (int) PCDOC_FIELDS.MT5_MEMORY_NotMeasured)
+                    if (fieldNr > MAX_PM_FLD && fieldNr != (int) PCDOC_FIELDS.IXRADOR_IS_BLOCK_MEASURED)
                     {
                         continue;
                     }
                     string sKeyNormalized = fieldNrVal[1].Trim();
-                    if (sKeyNormalized.Length == 0 && fieldNr != (int)PCDOC_FIELDS.MT5_MEMORY_NotMeasured)
+                    if (sKeyNormalized.Length == 0 && fieldNr != (int)PCDOC_FIELDS.IXRADOR_IS_BLOCK_MEASURED)
                     {
                         continue;
                     }
@@ -265,7 +265,7 @@ namespace IxraDor
 
             if (ThreadMEM_LOG_MEM_Inventory.TryGetValue(sDictionaryKey, out dicOLD))
             {
-                string sOLD_NOT_MEASURED = dicOLD[(int) PCDOC_FIELDS.MT5_MEMORY_NotMeasured];
+                string sOLD_NOT_MEASURED = dicOLD[(int) PCDOC_FIELDS.IXRADOR_IS_BLOCK_MEASURED];
                 if (sOLD_NOT_MEASURED != "X") {
                     ThreadMEM_LOG_MEM_Inventory[sDictionaryKey] = fields;
                 }
@@ -282,7 +282,7 @@ namespace IxraDor
             int iRecordCount = 0;
 
             foreach (Dictionary<int, string> fields in ThreadMEM_LOG_MEM_Inventory.Values) {
-                string sNotMeasuredPM = fields[(int) PCDOC_FIELDS.MT5_MEMORY_NotMeasured];
+                string sNotMeasuredPM = fields[(int) PCDOC_FIELDS.IXRADOR_IS_BLOCK_MEASURED];
                 if (sNotMeasuredPM != "X")
                 {
                     int iRet = SQL_AddRecordPM(dbConnection, fields);

@@ -339,15 +339,15 @@
         return string.Empty;
       }
 
-      private void SaveNonEmptyField(Dictionary<int, string> fields, int fldNum, string fldValue)
+      private void SaveNonEmptyField(Dictionary<int, string> fields, PCDOC_FIELDS fldNum, string fldValue)
       {
         if (fldValue != string.Empty)
         {
-          fields.Add(fldNum, fldValue);
+          fields.Add((int)fldNum, fldValue);
         }
       }
 
-      private void SaveDataRowField(Dictionary<int, string> fields, int fldNum, DataRow dataRow, string columnName)
+      private void SaveDataRowField(Dictionary<int, string> fields, PCDOC_FIELDS fldNum, DataRow dataRow, string columnName)
       {
         string sColumnValue = SQL_GetSafeDbValue(dataRow, columnName);
         SaveNonEmptyField(fields, fldNum, sColumnValue);
@@ -382,15 +382,15 @@
           dumpWrite("err empty IDNumber");
           return false;
         }
-        fields.Add(PCDOC_FIELDS.MT5_ID_NR, sStringVal);
+        fields.Add((int)PCDOC_FIELDS.MT5_ID_NR, sStringVal);
 
         sStringVal = SQL_GetSafeDbValue(dataRow, TABLE_COLUMN_CustomerNumber);
         sStringVal = SQL_Read_CustomerName(ThreadMEM_SQL_Connection, sStringVal);
         FixFieldPM(ref sStringVal);
-        SaveNonEmptyField(fields, PCDOC_FIELDS.MT5_ID_NAME, sStringVal);
+        SaveNonEmptyField(fields, PCDOC_FIELDS.MT5_ID_CUSTOMER, sStringVal);
 
-        SaveDataRowField(fields, PCDOC_FIELDS.MT5_ID_BEZEICHNUNG, dataRow, TABLE_IDNUMBERS_COLUMN_DESCRIPTION);
-        SaveDataRowField(fields, PCDOC_FIELDS.MT5_ID_HERSTELLER, dataRow, TABLE_IDNUMBERS_COLUMN_MANUF);
+        SaveDataRowField(fields, PCDOC_FIELDS.MT5_ID_GERAT, dataRow, TABLE_IDNUMBERS_COLUMN_DESCRIPTION);
+        SaveDataRowField(fields, PCDOC_FIELDS.MT5_ID_MANUF, dataRow, TABLE_IDNUMBERS_COLUMN_MANUF);
         SaveDataRowField(fields, PCDOC_FIELDS.MT5_ID_ORT, dataRow, TABLE_IDNUMBERS_COLUMN_ORT);
 
         SaveDataRowField(fields, PCDOC_FIELDS.MT5_ID_S3N_RPE_ON, dataRow, TABLE_IDNUMBERS_COLUMN_RPE_ON);
@@ -418,7 +418,7 @@
         {
           sMessTypa = ProcedureNameToMessType.dictProcMess[sStringVal];
         }
-        SaveNonEmptyField(fields, PCDOC_FIELDS.MT5_ID_NORMTYPA, sMessTypa);
+        SaveNonEmptyField(fields, PCDOC_FIELDS.MT5_ID_S3N_Messungtype, sMessTypa);
         return true;
       }
 

@@ -12,9 +12,6 @@ using System.Data;
 
 namespace IxraDor
 {
-  [GuidAttribute("2E8A503E-C069-3E1D-B565-A22267B18469")]
-  [ClassInterfaceAttribute(ClassInterfaceType.AutoDual)]
-
   public partial class IxraDorClass
   {
     private const string DumpFilePatt = "IxraDor_dump";
@@ -30,8 +27,6 @@ namespace IxraDor
     // admin.conf commands for DumpPath.ini file
     private const string AdminConfFileName = "admin.conf";
     private const string DumpIniPathAdmin = "USEADMINCONF";
-
-    public IxraDorClass() { }
 
     #region Член, совместимый с классом S1N
     internal int curLng;
@@ -219,7 +214,6 @@ namespace IxraDor
     Thread ThreadMEM_Thread;
     SQLiteConnection ThreadMEM_SQL_Connection;
 
-    enum ThreadMEM_LOG_MEM_Modes { EEP_MODE_NONE, EEP_MODE_READ, EEP_MODE_WRITE};
     ThreadMEM_LOG_MEM_Modes ThreadMEM_LOG_MEM_Mode;
     bool ThreadMEM_LOG_MEM_ReadNotMeasured;
     Dictionary<string, Dictionary<int, string>> ThreadMEM_LOG_MEM_Inventory;

@@ -23,7 +23,7 @@ private void ThreadMEM_Fun()
 	String path_RunPCDOCWDR;
 	{
 		String exePath = Assembly.GetExecutingAssembly().Location;
-		Int32 ifind = exePath.LastIndexOf("\\");
+		Int32 ifind = exePath.LastIndexOf(Path.DirectorySeparatorChar);
 		if (ifind > 0)
 			exePath = exePath.Substring(0, ifind + 1);
 		path_RunPCDOCWDR = exePath + "RunPCDOCWDR.exe";
@@ -33,15 +33,15 @@ private void ThreadMEM_Fun()
 	String _filePath_pcdocwdr;
 	{
 		String exePath = Assembly.GetExecutingAssembly().Location;
-		Int32 ifind = exePath.LastIndexOf("\\");
+		Int32 ifind = exePath.LastIndexOf(Path.DirectorySeparatorChar);
 		if (ifind > 0)
 			exePath = exePath.Substring(0, ifind + 1);
 		_filePath_pcdocwdr = exePath + "PCDOCWDR.DLL";
 	}
-	String _filePath_loop_tmp = ApplicationDataPath + "\\~tmp~.log";		// copy of mem
-	String filePath_MEMLOG = ApplicationDataPath + "\\mem.log";		// copy of the device memory
-	String _filePath_loop_pm = ApplicationDataPath + "\\~tmp~.pm";		// the pm from the instrument (converted to spread-sheet plain format)
-	String _filePath_loop_ini = ApplicationDataPath + "\\~tmp~.ini";	// the ini-file for the Run-exe
+	String _filePath_loop_tmp = Path.Combine(ApplicationDataPath, "~tmp~.log");		// copy of mem
+	String filePath_MEMLOG = Path.Combine(ApplicationDataPath, "mem.log");		// copy of the device memory
+	String _filePath_loop_pm = Path.Combine(ApplicationDataPath, "~tmp~.pm");		// the pm from the instrument (converted to spread-sheet plain format)
+	String _filePath_loop_ini = Path.Combine(ApplicationDataPath, "~tmp~.ini");	// the ini-file for the Run-exe
 	String filePath_DUMP_forLoop = DumpFileName + "~";	// file name for dll-dump output
 
 	Byte[] bufTxtLog = null;
@@ -743,7 +743,7 @@ private Int32 Call_PCDOCWDR_FUN(String sRunPCDOCWDR, String sTmpINI, String tmpD
 
 			try
 				{
-				writeDevBytes(bBuf);
+				writeDev(bBuf);
                 dumpWrite("<<< DirectCOM_Write OK");
                 return MeasurementValueState.MVAL_OK;
 				}
@@ -889,7 +889,7 @@ private Int32 Call_PCDOCWDR_FUN(String sRunPCDOCWDR, String sTmpINI, String tmpD
             try
                 {
 				int iLineNr = 1;
-                using (TextReader tr = new StreamReader(sCfgPath + "\\admin.conf"))
+                using (TextReader tr = new StreamReader(Path.Combine(sCfgPath, "admin.conf")))
                     {
                     String line = String.Empty;
                     while ((line = tr.ReadLine()) != null)

@@ -26,7 +26,7 @@ namespace IxraDor
 
 			string tmps;
 			// select Measurement-Function + check if function is possible with the connected device
-			if (LastDeviceType == S3DEV_DEVTYPE.S3N_DEVICE_UNKNOWN)
+			if (LastDeviceType == S3DEV_DEVTYPE.S3DEV_NONE)
 			{
 				tmps = "DoMeasurement err - device not detected";
 				dumpWrite(tmps);

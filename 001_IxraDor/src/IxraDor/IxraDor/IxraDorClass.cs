@@ -4,8 +4,6 @@ using System.Runtime.InteropServices;
 
 namespace IxraDor
 {
-    [Guid("2E8A503E-C069-3E1D-B565-A22267B18469")]
-    [ClassInterface(ClassInterfaceType.AutoDual)]
     public partial class IxraDorClass
     #region ####################### struct declarations #######################
     {

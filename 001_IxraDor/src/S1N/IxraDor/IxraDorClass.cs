@@ -83,7 +83,7 @@ namespace IxraDor
                     return NoMeasurementValue();
             }
 
-            if (fun.mfun == MeasurementFunction.MFUN_RSL || fun.mfun == MeasurementFunction.MFUN_RSV || fun.mfun == MeasurementFunction.MFUN_RSF)
+            if (fun.mfun == MeasurementFunction.MFUN_Rsl || fun.mfun == MeasurementFunction.MFUN_RSV || fun.mfun == MeasurementFunction.MFUN_RSF)
             {
                 if (iv[0] < iv[2])
                 {
@@ -695,7 +695,7 @@ namespace IxraDor
                     return state;
                 return MeasurementValueState.MVAL_OK;
             }
-            if (mofMode == CheckDevMOFmode.CMOF_CHECK)
+            if (mofMode == CheckDevMOFmode.CMOF_CHECK_ONLY)
                 return MeasurementValueState.MVAL_AboveMaximum;
 
             byte[] buf = new byte[100];
@@ -797,7 +797,7 @@ namespace IxraDor
             if (!last1ST_MON)
                 return MeasurementValueState.MVAL_OK;
             setLast1ST_MON(false);
-            if (mofMode == CheckDevMOFmode.CMOF_CHECK)
+            if (mofMode == CheckDevMOFmode.CMOF_CHECK_ONLY)
                 return MeasurementValueState.MVAL_OK;
 
             Thread.Sleep(REMINTERVAL_READ_ms);

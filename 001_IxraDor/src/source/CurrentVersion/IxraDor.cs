@@ -31,34 +31,8 @@ namespace IxraDor
 
         string DataPath = string.Empty;
         private string devBootTestBuf = "";
-        int curLng;
 
         private byte[] readDevTextCRLF_buf = new byte[1000];
-
-        struct ParamsFunctionMEB_str
-        {
-            public int rsID;
-            public MeasurementFunction mfun;
-            public int func_wp_jp;
-            public int uk_rcd_l_n;
-            public int delayS;
-            public bool delayIsS;
-            public bool resAct;
-            public bool plcAct;
-            public bool resIsRCD;
-            public ParamsFunctionMEB_str(int r, MeasurementFunction m, int f, int l, int d, bool i, bool e, bool p, bool c)
-            {
-                rsID = r;
-                mfun = m;
-                func_wp_jp = f;
-                uk_rcd_l_n = l;
-                delayS = d;
-                delayIsS = i;
-                resAct = e;
-                plcAct = p;
-                resIsRCD = c;
-            }
-        }
 
         ParamsFunctionMEB_str[] ParamsFunctionMEB = {
 // RS funktion     , MFUN_
@@ -175,33 +149,6 @@ namespace IxraDor
         private string lastMsgRZ_cmd = "";
         private int lastNST_mode = -1;
 
-        enum S3DEV_DEVTYPE
-        {
-            S3DEV_1ST_TG1,
-            S3DEV_1ST_1ST,
-            S3DEV_1ST_1RT,
-            S3DEV_1ST_1LT,
-            S3DEV_S1N,
-            S3DEV_S1NBSH,
-            S3DEV_MEB,  //
-            S3DEV_S3N,  // PRFU, PRSD, PRME
-            S3DEV_S3N412, // PRFU mit Ergebnis
-            S3DEV_MPT   // DIGMIUI
-        };
-
-        struct S3DEV_DEVIDS
-        {
-            public string sDevIDNname;
-            public string sDevIDNverSearch; // to Search
-            public S3DEV_DEVTYPE S3DEVDEVTYPE;
-            public S3DEV_DEVIDS(string s, string v, S3DEV_DEVTYPE d)
-            {
-                sDevIDNname = s;
-                sDevIDNverSearch = v;
-                S3DEVDEVTYPE = d;
-            }
-        };
-
         S3DEV_DEVIDS[] S3DEV_devIDs = {
                                         new S3DEV_DEVIDS("SAFETYTEST 1ST", ", SN T", S3DEV_DEVTYPE.S3DEV_1ST_TG1),
                                         new S3DEV_DEVIDS("SAFETYTEST 1ST", "", S3DEV_DEVTYPE.S3DEV_1ST_1ST),
@@ -240,30 +187,6 @@ namespace IxraDor
         // ###########    ThreadS3_DEV Section - END       ##########################
 
         // ###########    SQL_ResultValuesDefinitions Section - BEGIN ###############
-        struct SQL_ResultValuesDefinitions_STR
-        {
-            public string T;          // 0 - Message.TEST = 'S3P####' or '1ST'
-            public string Name;
-            public string EA;
-            public PCDOC_FIELDS val_rec;
-            public PCDOC_FIELDS lim_rec;
-            public PCDOC_FIELDS ok_rec;
-            // 1st key, 2nd 'secondary key'
-            // e.g    'S3PRISO', 'L(LA)-D', 'PE', ...
-            public SQL_LIMIT_MODE LIM_MODE;     // -1 = min = val>lim,  0 = no use ok directly, 1 = max
-
-            public SQL_ResultValuesDefinitions_STR(string p0, string p1, string p2, PCDOC_FIELDS p3, PCDOC_FIELDS p4, PCDOC_FIELDS p5, SQL_LIMIT_MODE p6)
-            {
-                T = p0;
-                Name = p1;
-                EA = p2;
-                val_rec = p3;
-                lim_rec = p4;
-                ok_rec = p5;
-                LIM_MODE = p6;
-            }
-        }
-
         SQL_ResultValuesDefinitions_STR[] SQL_ResultValuesDefinitions =
         {
             // normale Messung
@@ -382,7 +305,7 @@ namespace IxraDor
             ApplicationName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
 
             ApplicationPath = GetType().Module.FullyQualifiedName;
-            int l = ApplicationPath.LastIndexOf("\\");
+            int l = ApplicationPath.LastIndexOf(Path.DirectorySeparatorChar);
             if (l > 0)
             {
                 ApplicationPath = ApplicationPath.Substring(0, l);

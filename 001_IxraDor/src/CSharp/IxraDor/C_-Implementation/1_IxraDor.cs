@@ -567,6 +567,8 @@ namespace IxraDor
 			MVAL_OpenRCD,
 			MVAL_RSLAutoImpulseErr,
 			MVAL_DevInternalErr,
+			MVAL_DeviceCommandError1,
+			MVAL_DeviceCommandError8,
 			MVAL_internal_MainsSwitchedON = 1000
 		}
 
@@ -798,7 +800,14 @@ namespace IxraDor
 			S3DEV_S1N_MEB = S3DEV_S1N | S3DEV_MEB,
 			S3DEV_S1N_1ST = S3DEV_S1N | S3DEV_1ST,
 			S3DEV_S3N_1ST = S3DEV_S3N | S3DEV_1ST,
-			S3DEV_S1N_MEB_1ST = S3DEV_S1N_MEB | S3DEV_1ST
+			S3DEV_S1N_MEB_1ST = S3DEV_S1N_MEB | S3DEV_1ST,
+
+			S3DEV_S2 = S3DEV_S1N_1ST,
+			Scale_IDZ = S3DEV_S1N_1ST,
+			Scale_ICA = S3DEV_1ST | OPT1ST_Clamp,
+			Scale_RCD = S3DEV_1ST | OPT1ST_RCD,
+			Scale_VA = S3DEV_1ST,
+			Scale_ZSCH = S3DEV_1ST | OPT1ST_Schutz10A
 		}
 
 		private enum S3DEV_NST : int
@@ -824,6 +833,18 @@ namespace IxraDor
 			LIMIT_NONE,
 			LIMIT_MIN,
 			LIMIT_MAX
+		}
+
+		private enum stepRCD
+		{
+			stepINIT,
+			stepSTART = stepINIT,
+			stepTESTON,
+			stepBREAK,
+			stepTESTOFF,
+			stepMES1,
+			stepMES2,
+			stepSTOP
 		}
 
 		private enum ThreadMEM_LOG_MEM_Modes

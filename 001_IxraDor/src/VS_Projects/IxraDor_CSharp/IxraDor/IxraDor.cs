@@ -36,7 +36,7 @@ namespace IxraDor
 			{
                 string sValue = string.Empty;
 
-                sFileIni = ApplicationDataPath + "\\DumpPath.ini";
+                sFileIni = Path.Combine(ApplicationDataPath, "DumpPath.ini");
                 IniFile iniF = new IniFile(sFileIni, false);
                 if (iniF.Sections.Count > 0)
                 {
@@ -93,7 +93,7 @@ namespace IxraDor
                     DumpFilePatt, curDate.Year, curDate.Month, curDate.Day);
 
                 sPath = DumpFileName;
-                DumpFileName = DumpFileName + "\\" + sFileName;
+                DumpFileName = Path.Combine(DumpFileName, sFileName);
 
                 try
                 {
@@ -247,7 +247,7 @@ namespace IxraDor
                 List<string> files = new List<string>();
                 foreach (var fi in fia)
                 {
-                    files.Add(fi.DirectoryName + @"\" + fi.Name);
+                    files.Add(Path.Combine(fi.DirectoryName, fi.Name));
                 }
                 files.Sort();
                 for (int i = 0; i < files.Count - nMax; i++)
@@ -669,7 +669,7 @@ namespace IxraDor
 
         private byte[] getCmdBufLCaseForDORRAVEL(byte[] bBuf)
         {
-            if (isLastDeviceDORRAVEL() && iDevIDNver >= 83 && bBuf.Length > sCmdAddrHdr.Length + 3)
+            if (isLastDeviceBSH() && iDevIDNver >= 83 && bBuf.Length > sCmdAddrHdr.Length + 3)
             {
                 byte[] bufLCase = new byte[bBuf.Length];
                 Buffer.BlockCopy(bBuf, 0, bufLCase, 0, bBuf.Length);

@@ -439,7 +439,7 @@ namespace IxraDor
 
               /*Der Trigger zur Auslösung des FI erfolgt in Abhängigkeit von der im Hauptprogramm des TechCards 
      * angewählten Auslöseart*/
-              if (trType == RCD_TrigType.RCD_TR_PE) 
+              if (trType == RCD_TrigType.RCD_TR_SL) 
               {
                   ret = DoDevCmd("RCP", ref buffer, buffer.Length);
               }

@@ -345,6 +345,7 @@ namespace IxraDor
 
             inUpdateFirmware = false;
 
+            string sErrUpdate = LastErrStr; // closing and reopening the port clears it
             if (communicationCloseRequired)
             {
                 CloseCommunicationFun();
@@ -353,6 +354,7 @@ namespace IxraDor
             {
                 _InitializeCommunication(this.usingPortNumber);
             }
+            LastErrStr = sErrUpdate;
 
             CallLockCheck(false);
             if (resUpdateFW)

@@ -32,11 +32,11 @@ static class PmRecord
         return data;
     }
 
-    // 1ST layout: [2 bytes][allLen][allLen bytes, 201 or more]; not measured: [2 bytes][FF FF][200 bytes]
+    // 1ST layout: [2 bytes][allLen][allLen bytes, 205 or more]; not measured: [2 bytes][FF FF][200 bytes]
     public static byte[] Block1ST(byte[] rec, int index)
     {
         bool measured = IsMeasured(rec);
-        byte[] data = Pad(rec, measured ? Math.Max(rec.Length, Block1STData + 1) : Block1STData);
+        byte[] data = Pad(rec, measured ? Math.Max(rec.Length, Block1STData + 5) : Block1STData); // IxraDor reads more than 204 as measured
         int allLen = measured ? data.Length : 0xFFFF;
         List<byte> block = new List<byte> { (byte)index, (byte)(index >> 8), (byte)allLen, (byte)(allLen >> 8) };
         block.AddRange(data);

@@ -524,6 +524,8 @@ namespace IxraDor
 
     private static void SQLiteConnectionOnChanged(object sender, ConnectionEventArgs connectionEventArgs)
     {
+      lock (OpenCommands) // also called from the memory thread and, for connections only closed, from the finalizer thread
+      {
       if (connectionEventArgs.EventType == SQLiteConnectionEventType.NewCommand && connectionEventArgs.Command is SQLiteCommand)
       {
         OpenCommands.Add((SQLiteCommand)connectionEventArgs.Command);
@@ -547,6 +549,7 @@ namespace IxraDor
             OpenCommands.RemoveAt(iOpenCommand);
           }
         }
+      }
       }
     }
   } // class

@@ -172,7 +172,7 @@ internal partial class Module1 {
 
 	internal static S1N_MeasurementValueState InvokeMethod_setbool(string sMethodName, int setVal)
 	{
-		return InvokeState_(sMethodName, new object[] { setVal != 0 });
+		return InvokeMethod_BOOLparam(sMethodName, setVal);
 	}
 
 	internal static unsafe S1N_MeasurementValueState InvokeMethod_getbool(string sMethodName, int* retVal)

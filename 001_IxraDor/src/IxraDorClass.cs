@@ -180,7 +180,7 @@ namespace IxraDor
           }
           try
           {
-            using (FileStream fs = new FileStream(sInputMemFileName, FileMode.Open))
+            using (FileStream fs = new FileStream(sInputMemFileName, FileMode.Open, FileAccess.Read))
             {
               using (var br = new BinaryReader(fs))
               {
@@ -427,8 +427,9 @@ namespace IxraDor
           }
           catch (Exception ex)
           {
-            StopMemFunction(null, MeasurementValueState.MVAL_NoValue);
-            dumpWrite("<<< " + sFun + " can't create output file ex" + ex.Message);
+            StopMemFunction(null, MeasurementValueState.MVAL_MeasuringError);
+            LastErrStr = sFun + " Err - can't create output file ex" + ex.Message;
+            dumpWrite("<<< " + LastErrStr);
             CallLockCheck(false);
             return getThreadMEM_mResult();
           }

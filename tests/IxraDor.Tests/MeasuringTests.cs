@@ -151,6 +151,12 @@ public class MeasuringTests
 
             // RCD 500 mA needs the option RCD500, which this tester lacks
             Assert.Equal(MVS.MVAL_NotDeviceMeasurement, lib.DoMeasurement(MF.MFUN_MEB_RCD_500_t, 2).rState);
+
+            // external AC voltage: USO less USD, in volts
+            stand.Values = "USO=2300\nUSD=100";
+            r = lib.DoMeasurement(MF.MFUN_MEB_Uext_AC, 2);
+            Assert.Equal(MVS.MVAL_OK, r.rState);
+            Assert.Equal("220.0 V", r.vMomentary.vString);
         }
     }
 

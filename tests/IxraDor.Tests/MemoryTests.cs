@@ -71,7 +71,8 @@ public class MemoryTests
             byte[] mes = Stand.Memory.Split(new[] { "\r\n" }, System.StringSplitOptions.RemoveEmptyEntries)
                 .SelectMany(rec => Encoding.GetEncoding(437).GetBytes(rec).Concat(new byte[512 - rec.Length])).ToArray();
             File.WriteAllBytes(stand.PathOf("memory.mes"), mes);
-            Assert.Equal(MVS.MVAL_OK, Stand.Poll(stand.Lib.ReadMemoryToSQL, stand.PathOf("mes.db"), stand.PathOf("memory.mes")).rState);
+            using (File.OpenRead(stand.PathOf("memory.mes")))  // another reader has it open: reading it is still allowed
+                Assert.Equal(MVS.MVAL_OK, Stand.Poll(stand.Lib.ReadMemoryToSQL, stand.PathOf("mes.db"), stand.PathOf("memory.mes")).rState);
             AssertMeasuredRecords(stand.PathOf("mes.db"));
 
             Assert.Equal(MVS.MVAL_OK, Stand.Poll(stand.Lib.ReadNotMeasuredToSQL, stand.PathOf("notmeasured.db"), stand.PathOf("memory.mes")).rState);
@@ -98,6 +99,8 @@ public class MemoryTests
             lib.CloseCommunication(); // a .MES file is written with no tester or a 1ST connected
             Assert.Equal(MVS.MVAL_OK, Stand.Poll(lib.WriteMemoryFromSQL, stand.PathOf("source.db"), stand.PathOf("out.mes")).rState);
             Assert.Equal(2 * 512, new FileInfo(stand.PathOf("out.mes")).Length);
+            Assert.Equal(MVS.MVAL_MeasuringError, lib.WriteMemoryFromSQL(stand.PathOf("source.db"), stand.PathOf("missing/out.mes")).rState);
+            Assert.Contains("can't create output file", lib.GetLastErrStr());
             Assert.Equal(MVS.MVAL_OK, Stand.Poll(lib.ReadNotMeasuredToSQL, stand.PathOf("mes.db"), stand.PathOf("out.mes")).rState);
             Assert.Equal(new[] { "Customer A|ID-001", "Customer B|ID-002" },
                 Column(stand.PathOf("mes.db"), "SELECT c.Name || '|' || i.IDNumber FROM tblIDNumbers i JOIN tblCustomer c ON c.CustomerNumber = i.CustomerNumber ORDER BY i.IDNumber"));

@@ -696,7 +696,8 @@ namespace IxraDor
                                     DecodeMeasurement(MeasurementBuffer, retLen, measurementCmdInx, ref result, measurementIES);
                                     dumpWriteThread1ST("Thread1ST_Fun result" + dumpMakeResultStr(result));
 
-                                    if (!setThread1ST_mResult(result))
+                                    // USO and IANW publish their result once it is worked out below
+                                    if (!IANW_fct && !(USO_fct && result.rState == MeasurementValueState.MVAL_OK) && !setThread1ST_mResult(result))
                                         break;
 
                                     if (measurementPulseRpeInx >= 0)
@@ -797,6 +798,7 @@ namespace IxraDor
             byte[] msg = new byte[100];
 
             Int32 val;
+            fval /= MyFunCmdStr[inxFunCmdStr].fac1st; // value to raw, as DecodeMeasurement reads it
             if (fval < 0 || fval > 30000)
                 val = 0x3FFF;
             else

@@ -647,6 +647,7 @@ namespace IxraDor
                 string s = "Error - communication not successful in threads";
                 LastErrStr = s;
                 dumpWrite( s );
+                this.CallLockCheck( false );
                 return MeasurementValueState.MVAL_CommunicationError;
             }
             try

@@ -484,7 +484,7 @@ namespace IxraDor
                 strStatusInf = String.Empty;
                 try
                 {
-                    writeDev(getCmdBufLCaseForDORRAVEL(arrSend));
+                    writeDev(getCmdBufLCaseForBSH(arrSend));
                     if (noReadingAnswer)
                         return 0;
                     if (stoppingThread1ST() || stoppingThreadMEM())
@@ -661,13 +661,13 @@ namespace IxraDor
             return false;
         }
 
-        private byte[] getCmdBufLCaseForDORRAVEL(string sBuf)
+        private byte[] getCmdBufLCaseForBSH(string sBuf)
         {
             System.Text.ASCIIEncoding asciiEncoding = new System.Text.ASCIIEncoding();
-            return getCmdBufLCaseForDORRAVEL(asciiEncoding.GetBytes(sBuf));
+            return getCmdBufLCaseForBSH(asciiEncoding.GetBytes(sBuf));
         }
 
-        private byte[] getCmdBufLCaseForDORRAVEL(byte[] bBuf)
+        private byte[] getCmdBufLCaseForBSH(byte[] bBuf)
         {
             if (isLastDeviceBSH() && iDevIDNver >= 83 && bBuf.Length > sCmdAddrHdr.Length + 3)
             {
@@ -887,7 +887,7 @@ namespace IxraDor
                                     updateData.infFilePort = 0;
                                     updateData.infFileSN = sSerial;
                                 }
-                                communicationInitialzed = true;
+                                communicationInitialized = true;
                                 return sIDN;
                             }
                         }
@@ -963,7 +963,7 @@ namespace IxraDor
                     updateData.infFilePort = portNumber;
                     updateData.infFileSN = string.Empty;
                 }
-                communicationInitialzed = true;
+                communicationInitialized = true;
                 return sIDN;
             }
 

@@ -119,7 +119,7 @@ namespace IxraDor
     const int IsoU_250V = 2600; // HIGH level
     const int IsoU_500V = 5250; // (5.25 * V) Volt
 
-    bool communicationInitialzed;
+    bool communicationInitialized;
 
     const int SPEC_inxFunCmdStr_MEB = 1000;
 

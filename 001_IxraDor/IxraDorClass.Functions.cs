@@ -36,7 +36,7 @@ namespace IxraDor
                 return MeasurementValueState.MVAL_IDiffError;
             }
 
-            if( !communicationInitialzed )
+            if( !communicationInitialized )
             {
                 currentInxFunctionMEB = 0;
                 string s = "Error - communication not initialized";
@@ -75,7 +75,7 @@ namespace IxraDor
             for( fixInx = 1; fixInx < ParamsFunctionMEB.Length; fixInx++ )
                 if( ParamsFunctionMEB[fixInx].idFun == mesFun )
                     break;
-            if( fixInx >= ParamsFunctionMEB.Length || ( isLastDeviceMEB() && !ParamsFunctionMEB[fixInx].forDeviceEMB ) )
+            if( fixInx >= ParamsFunctionMEB.Length || ( isLastDeviceMEB() && !ParamsFunctionMEB[fixInx].forDeviceMEB ) )
             {
                 currentInxFunctionMEB = 0;
                 string s = "StartMeasurementMEB err - Invalid measurement selected";
@@ -332,7 +332,7 @@ namespace IxraDor
                     for( i = 0; i < ( pieces.Length == 3 ? 1 : 2 ); i++ )
                     {
                         double vv = 0.0;
-                        int isme = 0;
+                        int outOfRange = 0;
                         int isMax = 0;
                         string valStr = string.Empty;
                         string valVal = string.Empty;
@@ -364,7 +364,7 @@ namespace IxraDor
                         valVal = valStr;
                         if( valStr != string.Empty && ( valStr[0] == '>' || valStr[0] == '<' ) )
                         {
-                            isme = ( valStr[0] == '>' ? 1 : -1 );
+                            outOfRange = ( valStr[0] == '>' ? 1 : -1 );
                             valVal = valVal.Substring( 1 ).Trim();
                         }
                         if( k < p.Length )
@@ -375,9 +375,9 @@ namespace IxraDor
                                 && ( ( i == 0 && isMax == 0 ) || ( i > 0 && isMax != 0 ) ) )
                         {
                             MeasurementResultValue mrv = new MeasurementResultValue();
-                            if( isme > 0 )
+                            if( outOfRange > 0 )
                                 mrv.vState = MeasurementValueState.MVAL_AboveMaximum;
-                            else if( isme < 0 )
+                            else if( outOfRange < 0 )
                                 mrv.vState = MeasurementValueState.MVAL_BelowMinumim;
                             else
                                 mrv.vState = MeasurementValueState.MVAL_OK;
@@ -490,7 +490,7 @@ namespace IxraDor
                 return new MeasurementResult( MeasurementValueState.MVAL_IDiffError );
             }
 
-            if( !communicationInitialzed )
+            if( !communicationInitialized )
             {
                 string s = "Error - communication not initialized";
                 LastErrStr = s;
@@ -520,7 +520,7 @@ namespace IxraDor
                 rValue[0] = 1;
                 byte[] vBuffer = new byte[1000];
                 int bEnd = -1;
-                int mdmVal = 0;
+                int depressTimeMs = 0;
                 if( this.isLastDevice1ST() )
                 {
                     if( !this.BTN_disabled ) // !!! see remarks at this definition !!!
@@ -538,10 +538,10 @@ namespace IxraDor
                             this.CallLockCheck( false );
                             return new MeasurementResult( MeasurementValueState.MVAL_CommunicationError );
                         }
-                        mdmVal = ( vBuffer[0] + vBuffer[1] * 256 ) * 50;
-                        if( mdmVal > 10000 ) // note that >1000 is shown always as 0 (100-1000 in HELP), 
+                        depressTimeMs = ( vBuffer[0] + vBuffer[1] * 256 ) * 50;
+                        if( depressTimeMs > 10000 ) // note that >1000 is shown always as 0 (100-1000 in HELP), 
                         {
-                            mdmVal = 0;
+                            depressTimeMs = 0;
                             this.BTN_disabled = true; // so no more 999ms up and down...
                             this.maxProbeButtonDepressTime = 0;
                         }
@@ -559,17 +559,17 @@ namespace IxraDor
                         this.CallLockCheck( false );
                         return new MeasurementResult( MeasurementValueState.MVAL_CommunicationError );
                     }
-                    mdmVal = vBuffer[2] * 50; // int value 0-20 in Ticks
+                    depressTimeMs = vBuffer[2] * 50; // int value 0-20 in Ticks
                 }
                 mrv.vState = MeasurementValueState.MVAL_OK;
-                if( mdmVal < 100 ) mdmVal = 0;
-                mrv.vValue = mdmVal;
-                mrv.vString = mdmVal.ToString() + " ms";
+                if( depressTimeMs < 100 ) depressTimeMs = 0;
+                mrv.vValue = depressTimeMs;
+                mrv.vString = depressTimeMs.ToString() + " ms";
                 mr.rState = MeasurementValueState.MVAL_OK;
                 mr.vUnit = "ms";
                 mr.vMomentary = new MeasurementResultValue( mrv );
-                if( ( mdmVal > 0 && mdmVal < maxProbeButtonDepressTime ) || mdmVal > maxProbeButtonDepressTime )
-                    maxProbeButtonDepressTime = mdmVal;
+                if( ( depressTimeMs > 0 && depressTimeMs < maxProbeButtonDepressTime ) || depressTimeMs > maxProbeButtonDepressTime )
+                    maxProbeButtonDepressTime = depressTimeMs;
                 mrv.vValue = maxProbeButtonDepressTime;
                 mrv.vString = maxProbeButtonDepressTime.ToString() + " ms";
                 mr.vMax = new MeasurementResultValue( mrv );
@@ -623,7 +623,7 @@ namespace IxraDor
                 return MeasurementValueState.MVAL_IDiffError;
             }
 
-            if( !communicationInitialzed )
+            if( !communicationInitialized )
             {
                 string s = "Error - communication not initialized";
                 LastErrStr = s;

@@ -35,7 +35,7 @@ namespace IxraDor
       string sErr = "";
       if (bModeDEV)
       {
-        if (!communicationInitialzed)
+        if (!communicationInitialized)
         {
           sErr = sFun + " Err - communication not initialized";
           LastErrStr = sErr;
@@ -321,7 +321,7 @@ namespace IxraDor
       {
         if (bModeDEV)
         {
-          if (!communicationInitialzed)
+          if (!communicationInitialized)
           {
             sErr = sFun + " Err - communication not initialized";
             LastErrStr = sErr;

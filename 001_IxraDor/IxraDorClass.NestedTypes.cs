@@ -11,7 +11,7 @@ namespace IxraDor
         {
             public ParamsFunctionMEB_str(int _inxMEB, MeasurementFunction _idFun,
                      int _iPrecision, int _iUnitFactor, int _iStabilizationTime, bool _mA_Stabilization,
-                       bool _forDeviceEMB, bool _isRISO = false, bool _isRCD = false)
+                       bool _forDeviceMEB, bool _isRISO = false, bool _isRCD = false)
             {
                 inxMEB = _inxMEB;
                 idFun = _idFun;
@@ -19,7 +19,7 @@ namespace IxraDor
                 iUnitFactor = _iUnitFactor;
                 iStabilizationTime = _iStabilizationTime;
                 mA_Stabilization = _mA_Stabilization;
-                forDeviceEMB = _forDeviceEMB;
+                forDeviceMEB = _forDeviceMEB;
                 isRISO = _isRISO;
                 isRCD = _isRCD;
             }
@@ -30,7 +30,7 @@ namespace IxraDor
             public int iUnitFactor;
             public int iStabilizationTime;
             public bool mA_Stabilization;
-            public bool forDeviceEMB;
+            public bool forDeviceMEB;
             public bool isRISO;
             public bool isRCD;
         }

@@ -754,7 +754,7 @@ namespace IxraDor
             lastTime_NST_OPEN = 0;
             currentInxFunctionMEB = 0;
             LastDeviceType = S3DEV_DEVTYPE.S3DEV_NONE;
-            communicationInitialzed = false;
+            communicationInitialized = false;
         }
 
 
@@ -770,7 +770,7 @@ namespace IxraDor
             if (!CallLockCheck(true))
                 return null;
 
-            if (!communicationInitialzed)
+            if (!communicationInitialized)
             {
                 string sErr = "GetTesterInfo Err - communication not initialized";
                 LastErrStr = sErr;
@@ -1024,7 +1024,7 @@ namespace IxraDor
             StopMemFunction(null, MeasurementValueState.MVAL_NoValue);
 
             string sErr;
-            if (communicationInitialzed == false)
+            if (communicationInitialized == false)
             {
                 sErr = "Error - communication not initialized";
                 LastErrStr = sErr;
@@ -1149,7 +1149,7 @@ namespace IxraDor
                 return new IxraDorClass.MeasurementResult(nerr);
             }
 
-            if (communicationInitialzed == false)
+            if (communicationInitialized == false)
             {
                 string sErr = "Error - communication not initialized";
                 LastErrStr = sErr;

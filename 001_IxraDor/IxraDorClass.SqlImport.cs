@@ -369,8 +369,8 @@ namespace IxraDor
                         return string.Empty;
                     }
 
-                    string numberFortmat = "{0:D" + string.Format("{0:D}", iMaxNumberLen) + "}";
-                    sCustomerNumber = string.Format(numberFortmat, iMaxNumber + 1);
+                    string numberFormat = "{0:D" + string.Format("{0:D}", iMaxNumberLen) + "}";
+                    sCustomerNumber = string.Format(numberFormat, iMaxNumber + 1);
 
                     // add record to TABLE_CUSTOMERS
                     Dictionary<string, string> list = SQL_GetColumns(dbConnection, TABLE_CUSTOMERS);

@@ -412,13 +412,13 @@
         SaveDataRowField(fields, PCDOC_FIELDS.MT5_ID_S3N_Leerlaufspannung, dataRow, TABLE_IDNUMBERS_COLUMN_Leerlaufspannung);
         SaveDataRowField(fields, PCDOC_FIELDS.MT5_ID_KLASS, dataRow, TABLE_IDNUMBERS_COLUMN_KLASS);
 
-        string sMessTypa = "SKI akt";
+        string sMessType = "SKI akt";
         sStringVal = SQL_GetSafeDbValue(dataRow, TABLE_COLUMN_ProcedureName);
         if (ProcedureNameToMessType.dictProcMess.ContainsKey(sStringVal))
         {
-          sMessTypa = ProcedureNameToMessType.dictProcMess[sStringVal];
+          sMessType = ProcedureNameToMessType.dictProcMess[sStringVal];
         }
-        SaveNonEmptyField(fields, PCDOC_FIELDS.MT5_ID_S3N_Messungtype, sMessTypa);
+        SaveNonEmptyField(fields, PCDOC_FIELDS.MT5_ID_S3N_Messungtype, sMessType);
         return true;
       }
 

@@ -82,21 +82,21 @@ private void ThreadMEM_Fun()
 				{
 				dumpWrite("ThreadMEM_Fun writing blocks from " + idxBlkStart.ToString());
 
-				Int32 ibspi;
+				Int32 runMode;
 				if (ThreadMEM_LOG_MEM_Mode == ThreadMEM_LOG_MEM_Modes.WRITING_MES)
-					ibspi = 6;		// MES
+					runMode = 6;		// MES
 				else
 				if (isLastDevice1ST())
-					ibspi = 5;		// 1ST
+					runMode = 5;		// 1ST
 				else
 				if (isLastDeviceS3N())
-					ibspi = 3;		// S3N
+					runMode = 3;		// S3N
 				else
 				if (isLastDeviceS1N_BSH())
-					ibspi = 2;		// S1N/MT1/NAND33
+					runMode = 2;		// S1N/MT1/NAND33
 				else
 				if (isLastDeviceMPT())
-					ibspi = 4;		// MPT
+					runMode = 4;		// MPT
 				else
 					{
 					dumpWrite("ThreadMEM_Fun ERR isLastDevice");
@@ -113,7 +113,7 @@ private void ThreadMEM_Fun()
 					sWriter.Write("INPUT_FILE = " + _filePath_loop_pm + "\r\n");
 					sWriter.Write("OUTPUT_FILE = " + _filePath_loop_tmp + "\r\n");
 					sWriter.Write("DLL_FILE = " + _filePath_pcdocwdr + "\r\n");
-					sWriter.Write("RUN_MODE = " + ibspi + "\r\n");
+					sWriter.Write("RUN_MODE = " + runMode + "\r\n");
 					sWriter.Write("DUMP_FILE = " + filePath_DUMP_forLoop + "\r\n");
 					sWriter.Flush();
 					sWriter.Close();
@@ -309,16 +309,16 @@ private void ThreadMEM_Fun()
 						// reading the first 200 data bytes plus length
 						bool fSkip = false;
 						int cntToRead = (3 + 1 + 200);
-						int cntReaded = readDevBytesCRLF(ref bufdata, 3 + 1, /*max*/ cntToRead, /*sec*/ 1000, false);
-						if (cntReaded < cntToRead)
+						int cntRead = readDevBytesCRLF(ref bufdata, 3 + 1, /*max*/ cntToRead, /*sec*/ 1000, false);
+						if (cntRead < cntToRead)
                             {
-                            if (cntReaded == 5 && bufdata[6] == 0xff && bufdata[7] == 0x0D && bufdata[8] == 0x0A)
+                            if (cntRead == 5 && bufdata[6] == 0xff && bufdata[7] == 0x0D && bufdata[8] == 0x0A)
                                 {
 							    dumpWrite("ThreadMEM_Fun skipping deleted block V V FF 0D 0A");
                                 fSkip = true;
                                 }
                             else
-                            if (cntReaded == 6 && bufdata[4] == 0xff && bufdata[5] == 0xff && bufdata[6] == 0xff && bufdata[7] == 0xff && bufdata[8] == 0x0D && bufdata[9] == 0x0A)
+                            if (cntRead == 6 && bufdata[4] == 0xff && bufdata[5] == 0xff && bufdata[6] == 0xff && bufdata[7] == 0xff && bufdata[8] == 0x0D && bufdata[9] == 0x0A)
                                 {
 							    dumpWrite("ThreadMEM_Fun skipping deleted block FF FF FF FF 0D 0A");
                                 fSkip = true;

@@ -36,7 +36,7 @@ namespace IxraDor
 			{
                 string sValue = string.Empty;
 
-                sFileIni = Path.Combine(ApplicationDataPath, "DumpPath.ini");
+                sFileIni = Path.Combine(ApplicationDataPath, DumpIniFileName);
                 IniFile iniF = new IniFile(sFileIni, false);
                 if (iniF.Sections.Count > 0)
                 {
@@ -368,31 +368,25 @@ namespace IxraDor
             {
                 cmd = cmd.Substring(1);
                 iCmdSkip = 1;
-                rdTimeout = 6000;
+                rdTimeout = S3N_LONG_CMD_TIMEOUT;
             }
             else if (cmd.Substring(0, 1) == stringNstTimeout)
             {
                 cmd = cmd.Substring(1);
                 iCmdSkip = 1;
-                rdTimeout = 6000;
+                rdTimeout = S3N_NST_CMD_TIMEOUT;
             }
             else if (cmd.Substring(0, 1) == stringKleTimeout)
             {
                 cmd = cmd.Substring(1);
                 iCmdSkip = 1;
-                rdTimeout = 6000;
+                rdTimeout = S3N_KLE_CMD_TIMEOUT;
             }
             else if (cmd.Substring(0, 1) == stringSicTimeout)
             {
                 cmd = cmd.Substring(1);
                 iCmdSkip = 1;
-                rdTimeout = 12000;
-            }
-            else if (cmd.Substring(0, 1) == stringMesTimeout)
-            {
-                cmd = cmd.Substring(1);
-                iCmdSkip = 1;
-                rdTimeout = S3N_MES_CMD_TIMEOUT;
+                rdTimeout = S3N_SIC_CMD_TIMEOUT;
             }
             else if (cmd.Substring(0, 1) == stringMesTimeout)
             {
@@ -404,13 +398,13 @@ namespace IxraDor
             {
                 cmd = cmd.Substring(1);
                 iCmdSkip = 1;
-                rdTimeout = 500;
+                rdTimeout = S3N_REM_CMD_TIMEOUT;
                 rdRest = true;
             }
             else
             {
                 iCmdSkip = 0;
-                rdTimeout = 1000;
+                rdTimeout = S3N_SHORT_CMD_TIMEOUT;
             }
             string strStatusInf = String.Empty;
 

@@ -90,9 +90,9 @@ namespace IxraDor
 				dumpWrite(String.Format("DoMeasurement {0} (#{1})", mFun, i));
 			}
 			else
-				i = 1000;
+				i = SPEC_inxFunCmdStr_MEB;
 
-			if (isLastDevice1ST() && wasLastMeasurementMEB &&  i != 1000)
+			if (isLastDevice1ST() && wasLastMeasurementMEB &&  i != SPEC_inxFunCmdStr_MEB)
 			{
 				//exit from MEB if MEB was before
 				EndMeasurementsFun();
@@ -119,7 +119,7 @@ namespace IxraDor
 			//////////////////////////////////////////////////////////////////
 			//IDZcalPre -> do not want to do measurement for ST710 & 1ST
 
-			if (i != 1000)
+			if (i != SPEC_inxFunCmdStr_MEB)
 			{
 				if (MyFunCmdStr[i].mfun == MeasurementFunction.MFUN_IDZcalPre || (MyFunCmdStr[i].mfun == MeasurementFunction.MFUN_IDZcal && isLastDevice1ST()))
 					return new MeasurementResult(MeasurementValueState.MVAL_OK);

@@ -789,7 +789,7 @@ private Int32 Call_PCDOCWDR_FUN(String sRunPCDOCWDR, String sTmpINI, String tmpD
 								sd = sd.Substring(0, 1000);
 							if (sd.Length <= 0)
 								return;		// nothing to do
-							if (DumpFileBuff.Count + sd.Length > 1000)
+							if (DumpFileBuff.Count + sd.Length > DumpFileBuffMax)
 								dumpWriteBuff_();
 							Byte[] b = System.Text.Encoding.Default.GetBytes(sd);
 							DumpFileBuff.AddRange(b);
@@ -889,7 +889,7 @@ private Int32 Call_PCDOCWDR_FUN(String sRunPCDOCWDR, String sTmpINI, String tmpD
             try
                 {
 				int iLineNr = 1;
-                using (TextReader tr = new StreamReader(Path.Combine(sCfgPath, "admin.conf")))
+                using (TextReader tr = new StreamReader(Path.Combine(sCfgPath, AdminConfFileName)))
                     {
                     String line = String.Empty;
                     while ((line = tr.ReadLine()) != null)

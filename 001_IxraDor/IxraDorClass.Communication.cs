@@ -140,38 +140,28 @@ namespace IxraDor
         {
             if (DumpBufferingEnabled)
             {
-                object obj = DumpLocker;
                 dumpWrite("--- DUMP FLUSH ----");
-                Monitor.Enter(obj);
-                try
+                lock (DumpLocker)
                 {
                     dumpWriteBuff_();
                     DumpBuffering = false;
-                }
-                finally
-                {
-                    Monitor.Exit(obj);
                 }
             }
         }
 
         private void dumpAppend(string fName)
         {
-            object obj = DumpLocker;
-            Monitor.Enter(obj);
-            try
+            lock (DumpLocker)
             {
                 if (DumpBufferingEnabled)
                     dumpWriteBuff_();
 
                 try
                 {
-                    FileStream FS = File.Open(DumpFileName, FileMode.Append);
-                    try
+                    using (FileStream FS = File.Open(DumpFileName, FileMode.Append))
                     {
                         // Open the stream and read it back.
-                        FileStream FSS = File.OpenRead(fName);
-                        try
+                        using (FileStream FSS = File.OpenRead(fName))
                         {
                             byte[] b = new byte[1024 * 8];
                             int i;
@@ -180,23 +170,9 @@ namespace IxraDor
                                 FS.Write(b, 0, i);
                             }
                         }
-                        finally
-                        {
-                            if (FSS != null)
-                                ((IDisposable)FSS).Dispose();
-                        }
-                    }
-                    finally
-                    {
-                        if (FS != null)
-                            ((IDisposable)FS).Dispose();
                     }
                 }
                 catch (Exception) { }
-            }
-            finally
-            {
-                Monitor.Exit(obj);
             }
         }
 
@@ -560,7 +536,7 @@ namespace IxraDor
                         }
                         else
                         {
-                            cnt = (int)tmpBufHdr[3];
+                            cnt = tmpBufHdr[3];
                             cnt -= 2;
                             if (cnt < 0 || cnt > bufSize || (cnt > 0 && readDevBytesCRLF(ref buf, 0, cnt, rdIt.tRest()) != cnt))
                                 strStatusInf = "ill.n";

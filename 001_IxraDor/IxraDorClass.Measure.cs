@@ -254,8 +254,7 @@ namespace IxraDor
 		{
 			if (Monitor.TryEnter(Thread1ST_mResult_Locker, 300))
 			{
-				MeasurementResult tmp;
-				tmp = new MeasurementResult(Thread1ST_mResult);
+				MeasurementResult tmp = new MeasurementResult(Thread1ST_mResult);
 				Monitor.Exit(Thread1ST_mResult_Locker);
 				return tmp;
 			}

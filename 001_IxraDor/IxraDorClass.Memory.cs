@@ -138,8 +138,7 @@ namespace IxraDor
         if (bModeDEV)
         {
           byte[] b = new byte[100];
-          int sr;
-          sr = DoDevCmd("MNO", ref b, b.Length);
+          int sr = DoDevCmd("MNO", ref b, b.Length);
           if (isLastDevice1ST())
           {
             if (sr != 3) sErr = "Err - Fun MNO failed";

@@ -596,7 +596,7 @@ public bool bOption_EN62353
 
             public int tRest(int _tMin)
             {
-                int iTmp = tMax - (int)(Environment.TickCount - tStart);
+                int iTmp = tMax - (Environment.TickCount - tStart);
                 if (iTmp < _tMin)
                 {
                     iTmp = _tMin;
@@ -606,7 +606,7 @@ public bool bOption_EN62353
 
             public int tRest()
             {
-                int iTmp = tMax - (int)(Environment.TickCount - tStart);
+                int iTmp = tMax - (Environment.TickCount - tStart);
                 if (iTmp < tMin)
                 {
                     iTmp = tMin;

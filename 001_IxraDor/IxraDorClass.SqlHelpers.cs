@@ -232,7 +232,6 @@ namespace IxraDor
                 ThreadMEM_mResult.vMomentary.vString = iBlk.ToString();
 
                 ThreadMEM_mResult.vMax = new MeasurementResultValue();
-                ThreadMEM_mResult.vMax = new MeasurementResultValue();
                 ThreadMEM_mResult.vMax.vState = (nBlk >= 0 ? MeasurementValueState.MVAL_OK : MeasurementValueState.MVAL_MeasuringError);
                 ThreadMEM_mResult.vMax.vValue = nBlk;
                 ThreadMEM_mResult.vMax.vString = nBlk.ToString();

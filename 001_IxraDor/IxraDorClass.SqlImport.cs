@@ -69,12 +69,12 @@ namespace IxraDor
 
         private bool SQL_CheckDB(SQLiteConnection dbConnection, string sSqlFileName)
         {
-            CheckTablesColumns_str[] array = new CheckTablesColumns_str[] {
+            CheckTablesColumns_str[] tablesColumns = new CheckTablesColumns_str[] {
             new CheckTablesColumns_str(TABLE_CUSTOMERS, new string[] {TABLE_COLUMN_CustomerNumber, TABLE_COLUMN_CustomerName}) ,
             new CheckTablesColumns_str(TABLE_IDNUMBERS, new string[] {TABLE_COLUMN_CustomerNumber, TABLE_COLUMN_IDNumber}) ,
             new CheckTablesColumns_str(TABLE_RESULTSHEADERS, new string[] {TABLE_COLUMN_CustomerNumber, TABLE_COLUMN_IDNumber, TABLE_COLUMN_TestNumber}) ,
             new CheckTablesColumns_str(TABLE_RESULTS, new string[] {TABLE_COLUMN_CustomerNumber, TABLE_COLUMN_IDNumber,TABLE_COLUMN_IDNumber,TABLE_COLUMN_TestNumber,TABLE_COLUMN_ResultNumber}) };
-            foreach (CheckTablesColumns_str t in array)
+            foreach (CheckTablesColumns_str t in tablesColumns)
             {
                 if (!SQL_TableExists(dbConnection, t.sTable, t.sColumns))
                 {

@@ -60,9 +60,7 @@ private void ThreadMEM_Fun()
 	while (!ThreadMEM_FullStop) 
 		{
 		try {
-			MeasurementResult mResult;
-
-			mResult = getThreadMEM_mResult();
+			MeasurementResult mResult = getThreadMEM_mResult();
 			if (ThreadMEM_FullStop)
 				break;
 
@@ -129,7 +127,7 @@ private void ThreadMEM_Fun()
 				fError = false;
 				try	{		// converting, writing to pm-file
 					System.Text.ASCIIEncoding asciiEncoding = new System.Text.ASCIIEncoding();
-					System.Text.Encoding coder = System.Text.Encoding.GetEncoding((int)437);		// code-page 437
+					System.Text.Encoding coder = System.Text.Encoding.GetEncoding(437);		// code-page 437
 					using (BinaryWriter bWriter = new BinaryWriter(File.Open(_filePath_loop_pm, FileMode.Create)))
 						{
 						String sHeader = "VDE0MT5,2.01\r\n";
@@ -226,7 +224,7 @@ private void ThreadMEM_Fun()
 							UInt32 iLenNBytes = (UInt32)lenByte[0] + (UInt32)lenByte[1] * 256;
 							Byte[] aBuf = tmpInfo.ReadBytes((int)iLenNBytes);
 							rr += 2 + iLenNBytes;
-							if (aBuf == null || aBuf.Length != (Int64)iLenNBytes)
+							if (aBuf == null || aBuf.Length != iLenNBytes)
 								{
 								dumpWrite("ThreadMEM_Fun ERR can't read the block");
 								fError = true;
@@ -258,7 +256,7 @@ private void ThreadMEM_Fun()
 					finally
 						{
 						if (tmpInfo != null)
-							((IDisposable)tmpInfo).Dispose();
+							tmpInfo.Dispose();
 						}
 					}
 				catch (Exception ex)		// convert type / read/write-error
@@ -378,8 +376,8 @@ private void ThreadMEM_Fun()
 							    setThreadMEM_mResult(MeasurementValueState.MVAL_MeasuringError);
 							    break;
 							    }
-							if (bufdata[3 + 1 + recLen - 2] != (Byte)0x0d
-								|| bufdata[3 + 1 + recLen - 1] != (Byte)0x0a)
+							if (bufdata[3 + 1 + recLen - 2] != 0x0d
+								|| bufdata[3 + 1 + recLen - 1] != 0x0a)
 								{
 								dumpWrite("ThreadMEM_Fun ERR reading MEM missing CRLF");
 								setThreadMEM_mResult(MeasurementValueState.MVAL_MeasuringError);

@@ -183,7 +183,7 @@ internal partial class Module1 {
 		if ( !Invoke_(sMethodName, new object[0], out ret, out isVoid) ) {
 			return S1N_MeasurementValueState.S1NML_ERROR;
 		}
-		*retVal = GetBooleenFromObj(ret);
+		*retVal = GetBooleanFromObj(ret);
 		return S1N_MeasurementValueState.S1NML_VALUE_NEW;
 	}
 
@@ -234,18 +234,18 @@ internal partial class Module1 {
 		CopyStringChar_((string)GetProperty_(ret, "sName"), mTesterInfo->sName, 64);
 		CopyStringChar_((string)GetProperty_(ret, "sVer"), mTesterInfo->sVer, 16);
 		CopyStringChar_((string)GetProperty_(ret, "sSN"), mTesterInfo->sSN, 32);
-		mTesterInfo->bOptionsPresent = GetBooleenFromObj(GetProperty_(ret, "bOptionsPresent"));
-		mTesterInfo->bOption_RCD = GetBooleenFromObj(GetProperty_(ret, "bOption_RCD"));
-		mTesterInfo->bOption_VDE544 = GetBooleenFromObj(GetProperty_(ret, "bOption_VDE544"));
-		mTesterInfo->bOption_EN62353 = GetBooleenFromObj(GetProperty_(ret, "bOption_EN62353"));
-		mTesterInfo->bOption_ACImpedanz = GetBooleenFromObj(GetProperty_(ret, "bOption_ACImpedanz"));
-		mTesterInfo->bOption_Standby = GetBooleenFromObj(GetProperty_(ret, "bOption_Standby"));
-		mTesterInfo->bOption_RCD500 = GetBooleenFromObj(GetProperty_(ret, "bOption_RCD500"));
-		mTesterInfo->bOption_Taste = GetBooleenFromObj(GetProperty_(ret, "bOption_Taste"));
-		mTesterInfo->bOption_Schutz10A = GetBooleenFromObj(GetProperty_(ret, "bOption_Schutz10A"));
-		mTesterInfo->bOption_Bluetooth = GetBooleenFromObj(GetProperty_(ret, "bOption_Bluetooth"));
-		mTesterInfo->bOption_Uiso1500V = GetBooleenFromObj(GetProperty_(ret, "bOption_Uiso1500V"));
-		mTesterInfo->bOption_Clamp = GetBooleenFromObj(GetProperty_(ret, "bOption_Clamp"));
+		mTesterInfo->bOptionsPresent = GetBooleanFromObj(GetProperty_(ret, "bOptionsPresent"));
+		mTesterInfo->bOption_RCD = GetBooleanFromObj(GetProperty_(ret, "bOption_RCD"));
+		mTesterInfo->bOption_VDE544 = GetBooleanFromObj(GetProperty_(ret, "bOption_VDE544"));
+		mTesterInfo->bOption_EN62353 = GetBooleanFromObj(GetProperty_(ret, "bOption_EN62353"));
+		mTesterInfo->bOption_ACImpedanz = GetBooleanFromObj(GetProperty_(ret, "bOption_ACImpedanz"));
+		mTesterInfo->bOption_Standby = GetBooleanFromObj(GetProperty_(ret, "bOption_Standby"));
+		mTesterInfo->bOption_RCD500 = GetBooleanFromObj(GetProperty_(ret, "bOption_RCD500"));
+		mTesterInfo->bOption_Taste = GetBooleanFromObj(GetProperty_(ret, "bOption_Taste"));
+		mTesterInfo->bOption_Schutz10A = GetBooleanFromObj(GetProperty_(ret, "bOption_Schutz10A"));
+		mTesterInfo->bOption_Bluetooth = GetBooleanFromObj(GetProperty_(ret, "bOption_Bluetooth"));
+		mTesterInfo->bOption_Uiso1500V = GetBooleanFromObj(GetProperty_(ret, "bOption_Uiso1500V"));
+		mTesterInfo->bOption_Clamp = GetBooleanFromObj(GetProperty_(ret, "bOption_Clamp"));
 		return S1N_MeasurementValueState.S1NML_VALUE_NEW;
 	}
 }

@@ -36,14 +36,11 @@ internal partial class Module1 {
 		sbyte* sourceStr = (sbyte*)Marshal.StringToHGlobalAnsi(_Str).ToPointer();
 		strncpy(sBuf, sourceStr, (uint)(sBufSize-1));
 		sBuf[sBufSize-1]= 0;
-		IntPtr ptr = new IntPtr(sourceStr);
-		Marshal.FreeHGlobal(ptr);
+		Marshal.FreeHGlobal((IntPtr)sourceStr);
 	}
 
 	internal static unsafe MethodInfo InitMethodInfo_(ref Globals myGlobals, String sMethodName ) {
-		MethodInfo myRetVal = null;
 		MethodInfo myMethod = null;
-		Exception eOuterEx = null;
 		try {
 			myGlobals = new Globals();
 	
@@ -54,7 +51,6 @@ internal partial class Module1 {
 					SetLastWrapperError("Method not found err: "+sMethodName);
 					return null;
 				}
-				myRetVal = myMethod;
 			}
 			else 
 			{
@@ -63,14 +59,13 @@ internal partial class Module1 {
 			}
 		} 
 		catch ( Exception eEx ) {
-			eOuterEx = eEx;
-			SetLastWrapperError("InitMethodInfo_ exception err: "+eOuterEx);
+			SetLastWrapperError("InitMethodInfo_ exception err: "+eEx);
 			return null;
 		}
-		return myRetVal;
+		return myMethod;
 	}
 
-	internal static int GetBooleenFromObj(Object boolObj) {
+	internal static int GetBooleanFromObj(Object boolObj) {
 		if ( boolObj.GetType().FullName == "System.Boolean" ) {
 			return (bool)boolObj ? 1 : 0;
 		}

@@ -394,7 +394,7 @@ namespace IxraDor
 
             lastNST_mode = inxFunCmdStr;
             uint relayStat;
-            uint mainsMask = 1u;
+            uint mainsMask = BitMains_S1N;
             Thread.Sleep(MAX_PM_FLD);
             MeasurementValueState state = GetRelayStat(out relayStat);
             if (state != MeasurementValueState.MVAL_OK)
@@ -406,9 +406,9 @@ namespace IxraDor
             }
 
             bool mainsOn = MyFunCmdStr[inxFunCmdStr].polarityMON;
-            if (!mainsOn && (relayStat & 2u) == 0u)
+            if (!mainsOn && (relayStat & relayK2) == 0u)
             {
-                if (SetRelayStat(2u, true, false) != MeasurementValueState.MVAL_OK)
+                if (SetRelayStat(relayK2, true, false) != MeasurementValueState.MVAL_OK)
                     return MeasurementValueState.MVAL_CommunicationError;
                 Thread.Sleep(MAX_PM_FLD);
             }
@@ -432,7 +432,7 @@ namespace IxraDor
                     return MeasurementValueState.MVAL_CommunicationError;
                 }
 
-                if (buf[0] == 52)
+                if ((S3DEV_NST)buf[0] == S3DEV_NST.NST_K1A_K1B_klebt)
                 {
                     if (i == 2)
                         GetAndLogValuesSIC();
@@ -452,7 +452,7 @@ namespace IxraDor
                         return MeasurementValueState.MVAL_DeviceMalfunction;
                     }
                 }
-                else if (buf[0] == 53)
+                else if ((S3DEV_NST)buf[0] == S3DEV_NST.NST_F3_F4_defekt)
                 {
                     if (i == 2)
                         GetAndLogValuesSIC();
@@ -472,7 +472,7 @@ namespace IxraDor
                         return MeasurementValueState.MVAL_DeviceMalfunction;
                     }
                 }
-                else if (buf[0] == 51)
+                else if ((S3DEV_NST)buf[0] == S3DEV_NST.NST_SHORTCIRCUIT)
                 {
                     if (mainsOn)
                     {
@@ -483,7 +483,7 @@ namespace IxraDor
                     }
                     dumpWrite("CheckNST short circuit detected - ignoring for MOF.");
                 }
-                else if (buf[0] == 50)
+                else if ((S3DEV_NST)buf[0] == S3DEV_NST.NST_GT_8A)
                 {
                     if (mainsOn)
                     {
@@ -504,7 +504,7 @@ namespace IxraDor
                         dumpWrite("CheckNST overload detected - ignoring for MOF.");
                     }
                 }
-                else if (buf[0] != 48 && buf[0] != 49)
+                else if ((S3DEV_NST)buf[0] != S3DEV_NST.NST_OPEN && (S3DEV_NST)buf[0] != S3DEV_NST.NST_LS_8A)
                 {
                     lastNST_mode = -1;
                     lastTime_NST_OPEN = 0;
@@ -554,11 +554,11 @@ namespace IxraDor
             uint relayStat, mainsMask;
             if (isLastDeviceS1N_MEB_BSH())
             {
-                mainsMask = 1u;
+                mainsMask = BitMains_S1N;
             }
             else if (isLastDeviceS3N())
             {
-                mainsMask = 1024u;
+                mainsMask = BitMains_S3N;
             }
             else
             {
@@ -671,12 +671,12 @@ namespace IxraDor
             int phases;
             if (isLastDeviceS1N_MEB_BSH())
             {
-                mainsMask = 1u;
+                mainsMask = BitMains_S1N;
                 phases = 1;
             }
             else if (isLastDeviceS3N())
             {
-                mainsMask = 1024u;
+                mainsMask = BitMains_S3N;
                 phases = 3;
             }
             else

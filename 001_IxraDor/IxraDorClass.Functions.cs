@@ -48,7 +48,7 @@ namespace IxraDor
             // err after last measurement
             if( WasCmdErr1ST > 0 )
             {
-                dumpWrite( "err after WasCmdErr1ST=" + WasCmdErr1ST.ToString() + string.Empty );
+                dumpWrite( "err after WasCmdErr1ST=" + WasCmdErr1ST.ToString() );
                 // dont call CallLockCheck(false) after this:
                 LastErrStr = "Cannot measure, device reports an error!";
                 this.CallLockCheck( false );
@@ -238,7 +238,7 @@ namespace IxraDor
                 // err after last measurement
                 if( WasCmdErr1ST > 0 )
                 {
-                    dumpWrite( "GetMeasurementMEB(1ST) err after WasCmdErr1ST=" + WasCmdErr1ST.ToString() + string.Empty );
+                    dumpWrite( "GetMeasurementMEB(1ST) err after WasCmdErr1ST=" + WasCmdErr1ST.ToString() );
                     LastErrStr = "Cannot measure, device reports an error!";
                     this.CallLockCheck( false ); // dont call CallLockCheck(false) after this    
                     int _wasErr = WasCmdErr1ST;

@@ -26,7 +26,7 @@ namespace IxraDor
         public bool isError = false;   // Fehler bei Updateausgabe (SetProgress)
         private const string infFileHeader = "S1N UPDATE INF";
         public const string infFName = "FirmwareLoaderS1N.inf";
-        private bool isChecked = false;   // infFile gelesen
+        private bool isChecked = false;   // infFile gelesen und gueltig
 
 
         // public methods -------------------------------------------------------
@@ -121,8 +121,7 @@ namespace IxraDor
         public bool infFileCheck()
         {
             if (isChecked)
-                return true;  // INF Datei wurde bereits geprueft
-            isChecked = true;
+                return true;  // INF Datei wurde bereits als gueltig geprueft
             _IxraDorClass.dumpWrite(string.Format(
                 "infFileCheck infFileName=<{0}>", infFileName));
             inReload = false;
@@ -133,6 +132,7 @@ namespace IxraDor
             {
                 if (!File.Exists(infFileName))
                 {   // Datei fehlt
+                    isChecked = true;
                     return true;
                 }
                 using (System.IO.TextReader Reader = new StreamReader(infFileName, Encoding.UTF8))
@@ -184,6 +184,7 @@ namespace IxraDor
                     }
                     Reader.Close();
                     inReload = true;
+                    isChecked = true;
                     return true;
                 }
             }

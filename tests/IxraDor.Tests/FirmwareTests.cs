@@ -57,7 +57,7 @@ public class FirmwareTests
     }
 
     [Fact]
-    public void BrokenUpload_InfFileOpensInReloadMode()
+    public void BrokenUpload_InfFileOpensInReloadMode_BrokenInfFileRefused()
     {
         using (Stand stand = new Stand(Stand.S1N))
         {
@@ -67,6 +67,13 @@ public class FirmwareTests
             IxraDorClass lib = stand.Open();
             Assert.Equal(MVS.MVAL_BlockedInUpdateReload, lib.DoMeasurement(IxraDorClass.MeasurementFunction.MFUN_Rsl, 1).rState);
             Assert.Equal(MVS.MVAL_BlockedInUpdateReload, lib.ReadMemoryToSQL(stand.PathOf("x.db"), "").rState);
+        }
+        using (Stand stand = new Stand(Stand.S1N))
+        {
+            File.WriteAllText(stand.PathOf("FirmwareLoaderS1N.inf"), "not an inf file\n");
+            Assert.True(stand.Lib.SetDataPath(stand.Dir));
+            Assert.Equal("S1N reload emul", stand.Lib.InitializeCommunication(0));
+            Assert.Equal("S1N reload emul", stand.Lib.InitializeCommunication(0));  // still rejected on the next call
         }
     }
 }

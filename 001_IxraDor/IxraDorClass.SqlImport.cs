@@ -291,7 +291,8 @@ namespace IxraDor
                         dumpWrite("SQL_AddNotMeasuredRecords ERR");
                         return -1;
                     }
-                    iRecordCount++;
+                    if (iRet > 0)
+                        iRecordCount++;
                 }
             }
 

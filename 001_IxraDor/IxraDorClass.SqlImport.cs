@@ -317,29 +317,31 @@ namespace IxraDor
 
                 string sCustomerNumber = string.Empty;
                 string sQuery = "SELECT "+ TABLE_COLUMN_CustomerNumber + " FROM " + TABLE_CUSTOMERS + " WHERE " + TABLE_COLUMN_CustomerName + " = @customerName";
-                SQLiteCommand cmd = new SQLiteCommand(sQuery, dbConnection);
-                cmd.Parameters.AddWithValue("@customerName", sCustomerName);
-                using (SQLiteDataReader rdr = cmd.ExecuteReader())
+                using (SQLiteCommand cmd = new SQLiteCommand(sQuery, dbConnection))
                 {
-                    if (rdr.Read())
+                    cmd.Parameters.AddWithValue("@customerName", sCustomerName);
+                    using (SQLiteDataReader rdr = cmd.ExecuteReader())
                     {
-                        sCustomerNumber = SQL_GetSafeDbValue(rdr, TABLE_COLUMN_CustomerNumber);
-                        if (sCustomerNumber == string.Empty)
+                        if (rdr.Read())
                         {
-                            dumpWrite("SQL_Resolve_CustomerNumber ERR empty customer-ID for customer name");
-                            return string.Empty;
+                            sCustomerNumber = SQL_GetSafeDbValue(rdr, TABLE_COLUMN_CustomerNumber);
+                            if (sCustomerNumber == string.Empty)
+                            {
+                                dumpWrite("SQL_Resolve_CustomerNumber ERR empty customer-ID for customer name");
+                                return string.Empty;
+                            }
                         }
+                        rdr.Close();
                     }
-                    rdr.Close();
                 }
 
                 if (sCustomerNumber == string.Empty)
                 {
                     sQuery = "SELECT " + TABLE_COLUMN_CustomerNumber + ", " + TABLE_COLUMN_CustomerName + " FROM " + TABLE_CUSTOMERS;
-                    cmd = new SQLiteCommand(sQuery, dbConnection);
-                    SQLiteDataAdapter adapter = new SQLiteDataAdapter(cmd);
                     DataTable dt = new DataTable();
-                    adapter.Fill(dt);
+                    using (SQLiteCommand cmd = new SQLiteCommand(sQuery, dbConnection))
+                    using (SQLiteDataAdapter adapter = new SQLiteDataAdapter(cmd))
+                        adapter.Fill(dt);
 
                     long iMaxNumber = 0;
                     int iMaxNumberLen = 5;
@@ -386,8 +388,8 @@ namespace IxraDor
 
                     dumpWrite("SQL_Resolve_CustomerNumber adding Customer: ID=<" + sCustomerNumber + ">, Name=<" + sCustomerName + ">");
                     sQuery = "insert into " + TABLE_CUSTOMERS + " (" + SQL_GetColumnsNames(list) + ") values (" + SQL_GetColumnsValues(list) + ")";
-                    cmd = new SQLiteCommand(sQuery, dbConnection);
-                    cmd.ExecuteNonQuery();
+                    using (SQLiteCommand cmd = new SQLiteCommand(sQuery, dbConnection))
+                        cmd.ExecuteNonQuery();
                 }
 
                 return sCustomerNumber;

@@ -47,9 +47,9 @@
           string commandText = "SELECT " + SQL_GetColumnsNames(dColumns) + " FROM " + TABLE_IDNUMBERS +
           " WHERE " + TABLE_COLUMN_CustomerNumber + " = '" + fixSqlParamText(sCustomerNumber) + "'" +
           " AND " + TABLE_COLUMN_IDNumber + " = '" + fixSqlParamText(sIDNumber) + "'";
-          SQLiteCommand dbCommand = new SQLiteCommand(commandText, dbConnection);
           bool bRecordExists = false;
           Dictionary<string, string> dColumnsCopy = new Dictionary<string, string>(dColumns);
+          using (SQLiteCommand dbCommand = new SQLiteCommand(commandText, dbConnection))
           using (SQLiteDataReader sqlDataReader = dbCommand.ExecuteReader())
           {
             // read them into dColumns
@@ -132,15 +132,15 @@
             commandText = "UPDATE " + TABLE_IDNUMBERS + " set " + SQL_GetColumnsNamesValues(dColumns) +
             " WHERE " + TABLE_COLUMN_CustomerNumber + " = '" + fixSqlParamText(sCustomerNumber) + "'" +
             " AND " + TABLE_COLUMN_IDNumber + " = '" + fixSqlParamText(sIDNumber) + "'";
-            dbCommand = new SQLiteCommand(commandText, dbConnection);
-            dbCommand.ExecuteNonQuery();
+            using (SQLiteCommand dbCommand = new SQLiteCommand(commandText, dbConnection))
+              dbCommand.ExecuteNonQuery();
           }
           else
           {
             dumpWrite("SQL_Resolve_IDNumber adding record");
             commandText = "INSERT INTO " + TABLE_IDNUMBERS + " (" + SQL_GetColumnsNames(dColumns) + ") VALUES (" + SQL_GetColumnsValues(dColumns) + ")";
-            dbCommand = new SQLiteCommand(commandText, dbConnection);
-            dbCommand.ExecuteNonQuery();
+            using (SQLiteCommand dbCommand = new SQLiteCommand(commandText, dbConnection))
+              dbCommand.ExecuteNonQuery();
           }
           return 1;
         }
@@ -176,8 +176,8 @@
           // adding or updating
           dumpWrite("SQL_Resolve_ResultsHeader adding record");
           string commandText = "INSERT INTO " + TABLE_RESULTSHEADERS + " (" + SQL_GetColumnsNames(dColumns) + ") VALUES (" + SQL_GetColumnsValues(dColumns) + ")";
-          SQLiteCommand dbCommand = new SQLiteCommand(commandText, dbConnection);
-          dbCommand.ExecuteNonQuery();
+          using (SQLiteCommand dbCommand = new SQLiteCommand(commandText, dbConnection))
+            dbCommand.ExecuteNonQuery();
 
           return true;
         }
@@ -241,8 +241,8 @@
               SQL_DumpDbFields("SQL_Resolve_Results dColumns", dColumns, SQL_ColumnFields_RESULTS.columnFields);
               dumpWrite("SQL_Resolve_Results adding record");
               string commandText = "INSERT INTO " + TABLE_RESULTS + " (" + SQL_GetColumnsNames(dColumns) + ") VALUES (" + SQL_GetColumnsValues(dColumns) + ")";
-              SQLiteCommand dbCommand = new SQLiteCommand(commandText, dbConnection);
-              dbCommand.ExecuteNonQuery();
+              using (SQLiteCommand dbCommand = new SQLiteCommand(commandText, dbConnection))
+                dbCommand.ExecuteNonQuery();
             }
           }
 
@@ -537,7 +537,7 @@
           " WHERE " + TABLE_COLUMN_CustomerNumber + " = '" + fixSqlParamText(sCustomerNumber) + "'" +
           " AND " + TABLE_COLUMN_IDNumber + " = '" + fixSqlParamText(sIDNumber) + "'";
           int iMax = 0;
-          SQLiteCommand dbCommand = new SQLiteCommand(commandText, dbConnection);
+          using (SQLiteCommand dbCommand = new SQLiteCommand(commandText, dbConnection))
           using (SQLiteDataReader sqlDataReader = dbCommand.ExecuteReader())
           {
             while (sqlDataReader.Read())
@@ -565,8 +565,9 @@
           TABLE_COLUMN_CustomerNumber + " = '" + fixSqlParamText(sCustomerNumber) + "'" +
           " AND " + TABLE_COLUMN_IDNumber + " = '" + fixSqlParamText(sIDNumber) + "'" +
           " AND " + TABLE_COLUMN_TestDate + " = '" + SQL_FormatDateTime(sTestDate) + "'";
-          SQLiteCommand dbCommand = new SQLiteCommand(commandText, dbConnection);
-          int iExists = Convert.ToInt32(dbCommand.ExecuteScalar());
+          int iExists;
+          using (SQLiteCommand dbCommand = new SQLiteCommand(commandText, dbConnection))
+            iExists = Convert.ToInt32(dbCommand.ExecuteScalar());
           if (iExists > 0)
           {
             dumpWrite("SQL_ResultsHeaderExists record present <" + sCustomerNumber + "> <" + sIDNumber + "> <" + sTestDate + ">");

@@ -290,7 +290,7 @@ private void ThreadMEM_Fun()
                         Byte[] cmdParam = new Byte[3];
                         cmdParam[0] = (Byte)(idxBlkStart % 255);
                         cmdParam[1] = (Byte)((idxBlkStart / 255) % 255);
-                        cmdParam[2] = (Byte)((idxBlkStart / 65535) % 255);
+                        cmdParam[2] = (Byte)((idxBlkStart / (255 * 255)) % 255);
                         if (DoDevCmdNoRead("MEM", cmdParam) < 0)
                             {
 							dumpWrite("ThreadMEM_Fun ERR failed sending cmd MEM");

@@ -244,7 +244,7 @@ public class Tester
             case "MEM":
                 if (is1ST)
                 {
-                    int index = param[0] + param[1] * 255 + param[2] * 65535;
+                    int index = param[0] + param[1] * 255 + param[2] * 255 * 255;
                     byte[] block = index < memory.Count ? memory[index] : new byte[] { 0xFF, 0xFF, 0xFF, 0xFF };
                     return Encoding.ASCII.GetBytes("MEM").Concat(new byte[] { 0 }).Concat(block).Concat(new byte[] { 13, 10 }).ToArray();
                 }

@@ -83,27 +83,29 @@ namespace IxraDor
 			}
 			public void SaveFile(string filePath)
 			{
-				TextWriter writer = new StreamWriter(filePath, false, Encoding.UTF8);
-
-				foreach (KeyValuePair<string, List<string>> pair in this.Parameters)
+				using (TextWriter writer = new StreamWriter(filePath, false, Encoding.UTF8))
 				{
-					foreach (string val in pair.Value)
-						writer.WriteLine("{0}={1}", pair.Key.ToUpper(), Escape(val, this.myUseEscapeChar));
-				}
 
-				foreach (IniSection sec in this.Sections.Values)
-				{
-					writer.WriteLine();
-					writer.WriteLine("[{0}]", sec.SectionName);
-
-					foreach (KeyValuePair<string, List<string>> pair in sec.Parameters)
+					foreach (KeyValuePair<string, List<string>> pair in this.Parameters)
 					{
 						foreach (string val in pair.Value)
-							writer.WriteLine("{0}={1}", pair.Key.ToUpper(), Escape(val, myUseEscapeChar));
+							writer.WriteLine("{0}={1}", pair.Key.ToUpper(), Escape(val, this.myUseEscapeChar));
 					}
-				}
 
-				writer.Close();
+					foreach (IniSection sec in this.Sections.Values)
+					{
+						writer.WriteLine();
+						writer.WriteLine("[{0}]", sec.SectionName);
+
+						foreach (KeyValuePair<string, List<string>> pair in sec.Parameters)
+						{
+							foreach (string val in pair.Value)
+								writer.WriteLine("{0}={1}", pair.Key.ToUpper(), Escape(val, myUseEscapeChar));
+						}
+					}
+
+					writer.Close();
+				}
 			}
 
 

@@ -106,15 +106,17 @@ private void ThreadMEM_Fun()
 				// write PCDOCWDR ini-file
 				try	
 					{
-					StreamWriter sWriter = new StreamWriter(_filePath_loop_ini, false, System.Text.Encoding.Default);
-					sWriter.Write("[RunPCDOCWDR]\r\n");
-					sWriter.Write("INPUT_FILE = " + _filePath_loop_pm + "\r\n");
-					sWriter.Write("OUTPUT_FILE = " + _filePath_loop_tmp + "\r\n");
-					sWriter.Write("DLL_FILE = " + _filePath_pcdocwdr + "\r\n");
-					sWriter.Write("RUN_MODE = " + runMode + "\r\n");
-					sWriter.Write("DUMP_FILE = " + filePath_DUMP_forLoop + "\r\n");
-					sWriter.Flush();
-					sWriter.Close();
+					using (StreamWriter sWriter = new StreamWriter(_filePath_loop_ini, false, System.Text.Encoding.Default))
+						{
+						sWriter.Write("[RunPCDOCWDR]\r\n");
+						sWriter.Write("INPUT_FILE = " + _filePath_loop_pm + "\r\n");
+						sWriter.Write("OUTPUT_FILE = " + _filePath_loop_tmp + "\r\n");
+						sWriter.Write("DLL_FILE = " + _filePath_pcdocwdr + "\r\n");
+						sWriter.Write("RUN_MODE = " + runMode + "\r\n");
+						sWriter.Write("DUMP_FILE = " + filePath_DUMP_forLoop + "\r\n");
+						sWriter.Flush();
+						sWriter.Close();
+						}
 					}
 				catch (Exception ex)		// for read/write-error
 					{
@@ -450,18 +452,20 @@ private void ThreadMEM_Fun()
 					    // write ini-file
 					    try
 						    {
-						    StreamWriter sWriter = new StreamWriter(_filePath_loop_ini, false, System.Text.Encoding.Default);
-						    sWriter.Write("[RunPCDOCWDR]\r\n");
-						    sWriter.Write("INPUT_FILE = " + _filePath_loop_tmp + "\r\n");
-						    sWriter.Write("OUTPUT_FILE = " + _filePath_loop_pm + "\r\n");
-						    sWriter.Write("DLL_FILE = " + _filePath_pcdocwdr + "\r\n");
-						    if (ThreadMEM_LOG_MEM_ReadNotMeasured)
-							    sWriter.Write("RUN_MODE = " + 7 + "\r\n");		// with not measured
-						    else
-							    sWriter.Write("RUN_MODE = " + 1 + "\r\n");		// normal - no not measured
-						    sWriter.Write("DUMP_FILE = " + filePath_DUMP_forLoop + "\r\n");
-						    sWriter.Flush();
-						    sWriter.Close();
+						    using (StreamWriter sWriter = new StreamWriter(_filePath_loop_ini, false, System.Text.Encoding.Default))
+							    {
+							    sWriter.Write("[RunPCDOCWDR]\r\n");
+							    sWriter.Write("INPUT_FILE = " + _filePath_loop_tmp + "\r\n");
+							    sWriter.Write("OUTPUT_FILE = " + _filePath_loop_pm + "\r\n");
+							    sWriter.Write("DLL_FILE = " + _filePath_pcdocwdr + "\r\n");
+							    if (ThreadMEM_LOG_MEM_ReadNotMeasured)
+								    sWriter.Write("RUN_MODE = " + 7 + "\r\n");		// with not measured
+							    else
+								    sWriter.Write("RUN_MODE = " + 1 + "\r\n");		// normal - no not measured
+							    sWriter.Write("DUMP_FILE = " + filePath_DUMP_forLoop + "\r\n");
+							    sWriter.Flush();
+							    sWriter.Close();
+							    }
 						    }
 					    catch (Exception ex)		// for read/write-error
 						    {
@@ -794,14 +798,16 @@ private Int32 Call_PCDOCWDR_FUN(String sRunPCDOCWDR, String sTmpINI, String tmpD
 							}
 						else
 							{
-							StreamWriter sWriter = new StreamWriter(DumpFileName, true, System.Text.Encoding.Default);
-							if (addTime)
-								sWriter.Write(ss);
-							sWriter.Write(sTxt);
-							if (addCRLF)
-								sWriter.Write("\r\n");
-							sWriter.Flush();
-							sWriter.Close();
+							using (StreamWriter sWriter = new StreamWriter(DumpFileName, true, System.Text.Encoding.Default))
+								{
+								if (addTime)
+									sWriter.Write(ss);
+								sWriter.Write(sTxt);
+								if (addCRLF)
+									sWriter.Write("\r\n");
+								sWriter.Flush();
+								sWriter.Close();
+								}
 							}
 						}
 					catch (Exception ex)

@@ -617,9 +617,11 @@ private Int32 Call_PCDOCWDR_FUN(String sRunPCDOCWDR, String sTmpINI, String tmpD
 		{
 		ProcessStartInfo procInfo = new ProcessStartInfo(sRunPCDOCWDR);
 		procInfo.Arguments = sTmpINI;
-		Process proc = Process.Start(procInfo);
-		proc.WaitForExit();
-		result = proc.ExitCode;
+		using (Process proc = Process.Start(procInfo))
+			{
+			proc.WaitForExit();
+			result = proc.ExitCode;
+			}
 
 		if (result < 0)
 		    {

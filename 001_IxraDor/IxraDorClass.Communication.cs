@@ -178,12 +178,15 @@ namespace IxraDor
 
         private void dumpFlushBuffering()
         {
-            if (DumpBufferingEnabled)
+            lock (DumpLocker)
             {
-                dumpStopBuffering();
-                DumpBuffering = true;
-                DumpFileBuff.Clear();
-                DumpFileBuffErr = false;
+                if (DumpBufferingEnabled)
+                {
+                    dumpStopBuffering();
+                    DumpBuffering = true;
+                    DumpFileBuff.Clear();
+                    DumpFileBuffErr = false;
+                }
             }
         }
 
@@ -562,6 +565,7 @@ namespace IxraDor
                 catch (Exception ex)
                 {
                     dumpWrite(string.Format("DoDevCmd port ex {0}", ex.Message));
+                    cnt = -1;
                     if (isLastDevice1ST())
                         break;    // because it really could be serious error with connection to 
                     // the port (MY device is 1st only)

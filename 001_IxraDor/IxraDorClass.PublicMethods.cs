@@ -613,7 +613,6 @@ namespace IxraDor
             {
                 string res = _InitializeCommunication(portNumber);
 
-                CallLockCheck(false);
                 dumpWrite(string.Format("<<< InitializeCommunication() = {0}", res));
 
                 if (isLastDevice1ST() && res != string.Empty)
@@ -626,6 +625,7 @@ namespace IxraDor
                 }
 
                 wasSentSCD = false;
+                CallLockCheck(false);
                 return res;
 
             }
@@ -716,8 +716,6 @@ namespace IxraDor
             {
                 LastErrStr = e.Message;
                 dumpWrite(LastErrStr);
-
-                CallLockCheck(false);
 
                 return false;
             }

@@ -454,8 +454,6 @@ namespace IxraDor
               else
               {
                   dumpWriteThread1ST("Thread1ST_Measure_RCD_Trigger cmd err");
-                  Thread1ST_RCD_STOP();
-                  Thread1ST_mResultRCD = new MeasurementResult(MeasurementValueState.MVAL_ErrModuleRCD);
                   ret = -1;
               }
               if (ret < 0)

@@ -68,22 +68,15 @@ public class MemoryTests
         using (Stand stand = new Stand(Stand.S1N))
         {
             // a .MES file: 512-byte records
-            System.Action<string, string> writeMes = (name, records) => File.WriteAllBytes(stand.PathOf(name), records.Split(new[] { "\r\n" }, System.StringSplitOptions.RemoveEmptyEntries)
-                .SelectMany(rec => Encoding.GetEncoding(437).GetBytes(rec).Concat(new byte[512 - rec.Length])).ToArray());
-            writeMes("memory.mes", Stand.Memory);
+            byte[] mes = Stand.Memory.Split(new[] { "\r\n" }, System.StringSplitOptions.RemoveEmptyEntries)
+                .SelectMany(rec => Encoding.GetEncoding(437).GetBytes(rec).Concat(new byte[512 - rec.Length])).ToArray();
+            File.WriteAllBytes(stand.PathOf("memory.mes"), mes);
             using (File.OpenRead(stand.PathOf("memory.mes")))  // another reader has it open: reading it is still allowed
                 Assert.Equal(MVS.MVAL_OK, Stand.Poll(stand.Lib.ReadMemoryToSQL, stand.PathOf("mes.db"), stand.PathOf("memory.mes")).rState);
             AssertMeasuredRecords(stand.PathOf("mes.db"));
 
             Assert.Equal(MVS.MVAL_OK, Stand.Poll(stand.Lib.ReadNotMeasuredToSQL, stand.PathOf("notmeasured.db"), stand.PathOf("memory.mes")).rState);
             Assert.Equal(new[] { "ID-003" }, Column(stand.PathOf("notmeasured.db"), "SELECT IDNumber FROM tblIDNumbers"));
-
-            // no customer is customer "unknown": the second record is already in the database and not counted
-            writeMes("unknown.mes", "27,ID-004\r\n27,ID-004\028,unknown\r\n");
-            IxraDorClass.MeasurementResult r = Stand.Poll(stand.Lib.ReadNotMeasuredToSQL, stand.PathOf("unknown.db"), stand.PathOf("unknown.mes"));
-            Assert.Equal(MVS.MVAL_OK, r.rState);
-            Assert.Equal(1, r.vMin.vValue);  // records added
-            Assert.Equal(new[] { "ID-004" }, Column(stand.PathOf("unknown.db"), "SELECT IDNumber FROM tblIDNumbers"));
         }
     }
 

@@ -85,7 +85,6 @@ namespace IxraDor
 			{
 				using (TextWriter writer = new StreamWriter(filePath, false, Encoding.UTF8))
 				{
-
 					foreach (KeyValuePair<string, List<string>> pair in this.Parameters)
 					{
 						foreach (string val in pair.Value)
